@@ -1,0 +1,42 @@
+using SyriVik.Collections.DataCache;
+
+namespace SyriVik.Collections.DataCache
+{
+    public static class SequentialDataCacheExtensions
+    {
+        /// <summary>
+        /// Uses the stored count instead of enumerating the file.
+        /// </summary>
+        public static int Count<T>(this ISequentialDataCache<T> sequentialDataCache) 
+        {
+            return sequentialDataCache.Count;
+        }
+
+        /// <summary>
+        /// Always deletes the file on close. Items are written in enumeration order, and an
+        /// exception mid-way leaves the cache open.
+        /// </summary>
+        public static ISequentialDataCache<T> ToSequentialDataCache<T>(this System.Collections.Generic.IEnumerable<T> enumerable, string path, int pageSizeLimit = 100) where T : class
+        {
+            var sequentialDataCache = SequentialDataCache<T>.Initialize(path, pageSizeLimit, true);
+            foreach (var o in enumerable)
+            {
+                sequentialDataCache.Add(o);
+            }
+            return sequentialDataCache;
+        }
+
+        /// <summary>
+        /// Writes to a new temp file, which is deleted on close by default.
+        /// </summary>
+        public static ISequentialDataCache<T> ToSequentialDataCache<T>(this System.Collections.Generic.IEnumerable<T> enumerable, int pageSizeLimit = 100, bool deleteOnClose = true) where T : class
+        {
+            var sequentialDataCache = SequentialDataCache<T>.Initialize(pageSizeLimit, deleteOnClose);
+            foreach (var o in enumerable)
+            {
+                sequentialDataCache.Add(o);
+            }
+            return sequentialDataCache;
+        }
+    }
+}

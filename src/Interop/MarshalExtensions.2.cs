@@ -3,7 +3,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 
 namespace SyriVik.Interop {
-    public static class MarshalExtensions {
+    public static partial class MarshalExtensions {
         //////////////////////////////////////////////////////
         /// decimal
         //////////////////////////////////////////////////////	
@@ -327,37 +327,6 @@ namespace SyriVik.Interop {
             memAddress.Free();
 
             return bytes;
-        }
-
-        /// <summary>
-        /// Reads exactly Marshal.SizeOf(T) bytes from the current stream position and advances the
-        /// position by that count. It is the read counterpart of WriteStruct.
-        /// </summary>
-        public static T ReadStruct<T>(this Stream stream) where T : struct {
-            var size = Marshal.SizeOf(typeof (T));
-            var bytes = new byte[size];
-            stream.Read(bytes, 0, size);
-
-            GCHandle memAddress = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-            var result = (T) Marshal.PtrToStructure(memAddress.AddrOfPinnedObject(), typeof (T));
-            memAddress.Free();
-            return result;
-        }
-
-        /// <summary>
-        /// Writes the unmanaged layout of the struct, Marshal.SizeOf(T) bytes, at the current
-        /// stream position.
-        /// </summary>
-        public static void WriteStruct<T>(this Stream stream, T @struct) where T : struct {
-            var size = Marshal.SizeOf(typeof (T));
-            var bytes = new byte[size];
-            GCHandle memAddress = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-
-            Marshal.StructureToPtr(@struct, memAddress.AddrOfPinnedObject(), false);
-            memAddress.Free();
-            // The handle is freed before the write because only the marshalling step needs the
-            // fixed address; writing reads the managed array.
-            stream.Write(bytes, 0, bytes.Length);
         }
 
         /// <summary>

@@ -4,7 +4,7 @@ using System.IO;
 
 namespace SyriVik.Interop
 {
-    public static class MarshalExtensions
+    public static partial class MarshalExtensions
     {
         /// <summary>
         /// Reads Marshal.SizeOf(T) bytes from the stream's current position and marshals them into

@@ -42,7 +42,7 @@ namespace System.Linq
         {
             // Enumerates the source twice, once to count and once to copy. The source must yield
             // the same items both times.
-            int length = collection.Count();
+            int length = MyExtensions.Count(collection);
             T[] values = new T[length];
             int i = 0;
             foreach (T item in collection)

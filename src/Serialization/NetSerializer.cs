@@ -11,12 +11,12 @@ namespace SyriVik.Serialization
     {
         public static void Serialize(Stream stream, object o)
         {
-            Serializer.Serialize<T>(stream, (T)o);
+            Serializer.SerializeWithLengthPrefix<T>(stream, (T)o, PrefixStyle.Base128);
         }
 
         public static object Deserialize(Stream stream)
         {
-            return Serializer.Deserialize<T>(stream);
+            return Serializer.DeserializeWithLengthPrefix<T>(stream, PrefixStyle.Base128);
         }
 
         public static T Deserialize(byte[] bytes)
@@ -24,7 +24,7 @@ namespace SyriVik.Serialization
             using (MemoryStream ms = new MemoryStream(bytes))
             {
                 ms.Seek(0, SeekOrigin.Begin);
-                return Serializer.Deserialize<T>(ms);
+                return Serializer.DeserializeWithLengthPrefix<T>(ms, PrefixStyle.Base128);
             }
         }
     }

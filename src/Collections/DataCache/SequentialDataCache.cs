@@ -114,9 +114,9 @@ namespace SyriVik.Collections.DataCache
             _deleteOnClose = deleteOnClose;
             // Readers share ReadWrite so they can stay open alongside the single writer, which
             // shares only Read.
-            _readerPool = new ObjectPool<Stream>(() => File.Open(Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            _readerPool = new ObjectPool<Stream>(() => new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1));
             // FileMode.Open requires the file to exist already; Initialize creates it.
-            _writerStream = File.Open(Path, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+            _writerStream = new FileStream(Path, FileMode.Open, FileAccess.ReadWrite, FileShare.Read, 1);
             
             var fileInfo = new FileInfo(path);
             // A zero-length file gets a fresh Head written at offset 0, and both lookup lists stay
@@ -135,7 +135,8 @@ namespace SyriVik.Collections.DataCache
                 _head = SequentialDataCacheStructures.Head.LoadFrom(reader);
                 SequentialDataCacheStructures.Page page = _head.OpenFirstPage(reader);
 
-                // Load the Page Lookup Table and data lookup tables for the Head and Middle pages
+                // Load the Page Lookup Table and data lookup tables for the Head and Middle pages,
+                // then for the Last page
                 for (int i = 0; i < _head.LastPage.PageIndex; i++)
                 {
                     pageLookup.Add(page.PageOffset);
@@ -143,6 +144,9 @@ namespace SyriVik.Collections.DataCache
                         dataLookup.Add(page.DataOffsets[j]);
                     page = page.ReadNextPage(reader);
                 }
+                pageLookup.Add(page.PageOffset);
+                for (int j = 0; j < page.DataCount; j++)
+                    dataLookup.Add(page.DataOffsets[j]);
             }
         }
 
@@ -166,9 +170,9 @@ namespace SyriVik.Collections.DataCache
         {
             if (path == null)
                 throw new ArgumentNullException("path");
-            // pageSizeLimit fixes the length of every page's DataOffsets array.
-            if (pageSizeLimit < 1)
-                throw new ArgumentOutOfRangeException("pageSizeLimit", pageSizeLimit, "pageSizeLimit must be greater than 0");
+            // pageSizeLimit is how many of a page's fixed DataOffsets slots are used.
+            if (pageSizeLimit < 1 || pageSizeLimit > SequentialDataCacheStructures.StructConstants.DataOffsetsCapacity)
+                throw new ArgumentOutOfRangeException("pageSizeLimit", pageSizeLimit, "pageSizeLimit must be between 1 and " + SequentialDataCacheStructures.StructConstants.DataOffsetsCapacity);
             // OpenOrCreate does not truncate. The Head is rewritten at offset 0, but bytes past it
             // stay in the file.
             using (FileStream fileStream = File.Open(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))

@@ -42,8 +42,7 @@ namespace SyriVik.Collections.DataCache
 
             /// <summary>
             /// Resets to one empty page placed right after the Head, with the first item right
-            /// after that page. With HeadSize h and PageSize p, item 0 starts at h + p. Set
-            /// PageSizeLimit first, because DataOffsets takes that length.
+            /// after that page. With HeadSize h and PageSize p, item 0 starts at h + p.
             /// </summary>
             public void Initialize()
             {
@@ -55,7 +54,7 @@ namespace SyriVik.Collections.DataCache
                     NextPageOffset = -1,
                     PageOffset = StructConstants.HeadSize,
                     NextFreeDataOffset = StructConstants.HeadSize + StructConstants.PageSize,
-                    DataOffsets = new long[PageSizeLimit]
+                    DataOffsets = new long[StructConstants.DataOffsetsCapacity]
                 };
                 LastPage = firstPage;
             }
@@ -115,6 +114,7 @@ namespace SyriVik.Collections.DataCache
             public long PageOffset;
             public long NextFreeDataOffset;
             public int DataCount;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = StructConstants.DataOffsetsCapacity)]
             public long[] DataOffsets;
 
             /// <summary>
@@ -187,7 +187,7 @@ namespace SyriVik.Collections.DataCache
                     NextFreeDataOffset = NextPageOffset + StructConstants.PageSize,
                     NextPageOffset = -1,
                     PageOffset = NextPageOffset,
-                    DataOffsets = new long[pageSizeLimit]
+                    DataOffsets = new long[StructConstants.DataOffsetsCapacity]
                 };
                 return page;
             }
@@ -226,6 +226,11 @@ namespace SyriVik.Collections.DataCache
             /// </summary>
             public static readonly int HeadSize = Marshal.SizeOf(typeof(Head));
             public static readonly int PageSize = Marshal.SizeOf(typeof(Page));
+
+            /// <summary>
+            /// Fixed length of every page's DataOffsets, so the largest pageSizeLimit.
+            /// </summary>
+            public const int DataOffsetsCapacity = 100;
         }
     }
 }

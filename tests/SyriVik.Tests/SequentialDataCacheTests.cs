@@ -81,7 +81,9 @@ namespace SyriVik.Tests
                 }
 
                 cache = SequentialDataCache<Item>.Initialize(path, 3);
+                Assert.Empty(Ids(cache));
                 cache.Add(NewItem(0));
+                Assert.Throws<ArgumentOutOfRangeException>(() => cache[1]);
                 cache.Close();
                 using (var reopened = new SequentialDataCache<Item>(path))
                 {

@@ -135,18 +135,16 @@ namespace SyriVik.Collections.DataCache
                 _head = SequentialDataCacheStructures.Head.LoadFrom(reader);
                 SequentialDataCacheStructures.Page page = _head.OpenFirstPage(reader);
 
-                // Load the Page Lookup Table and data lookup tables for the Head and Middle pages,
-                // then for the Last page
-                for (int i = 0; i < _head.LastPage.PageIndex; i++)
+                // Load the Page Lookup Table and data lookup tables for the Head, Middle and Last
+                // pages
+                for (int i = 0; i <= _head.LastPage.PageIndex; i++)
                 {
                     pageLookup.Add(page.PageOffset);
                     for (int j = 0; j < page.DataCount; j++)
                         dataLookup.Add(page.DataOffsets[j]);
-                    page = page.ReadNextPage(reader);
+                    if (i < _head.LastPage.PageIndex)
+                        page = page.ReadNextPage(reader);
                 }
-                pageLookup.Add(page.PageOffset);
-                for (int j = 0; j < page.DataCount; j++)
-                    dataLookup.Add(page.DataOffsets[j]);
             }
         }
 
@@ -173,14 +171,13 @@ namespace SyriVik.Collections.DataCache
             // pageSizeLimit is how many of a page's fixed DataOffsets slots are used.
             if (pageSizeLimit < 1 || pageSizeLimit > SequentialDataCacheStructures.StructConstants.DataOffsetsCapacity)
                 throw new ArgumentOutOfRangeException("pageSizeLimit", pageSizeLimit, "pageSizeLimit must be between 1 and " + SequentialDataCacheStructures.StructConstants.DataOffsetsCapacity);
-            // OpenOrCreate does not truncate. The Head is rewritten at offset 0, but bytes past it
-            // stay in the file.
+            // OpenOrCreate does not truncate. The Head and an empty first page are rewritten, but
+            // bytes past them stay in the file.
             using (FileStream fileStream = File.Open(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
             {
                 var head = new SequentialDataCacheStructures.Head();
                 head.PageSizeLimit = pageSizeLimit;
-                head.Initialize();
-                head.Persist(fileStream);
+                head.Clear(fileStream);
                 fileStream.Flush();
                 fileStream.Close();
             }

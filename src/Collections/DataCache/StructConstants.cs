@@ -71,7 +71,7 @@ namespace SyriVik.Collections.DataCache
                 {
                     // The new page record starts where the old page's free data began, so pages
                     // and items interleave in the file.
-                    var newPage = LastPage.RollToNextPage(PageSizeLimit);
+                    var newPage = LastPage.RollToNextPage();
                     newPage.Persist(stream);
                     LastPage.Persist(stream);
                     LastPage = newPage;
@@ -174,7 +174,7 @@ namespace SyriVik.Collections.DataCache
             /// Mutates this page, so the caller must persist it as well. For example, if free data
             /// starts at 5000, the new page goes at 5000 and its items start at 5000 + PageSize.
             /// </summary>
-            public Page RollToNextPage(int pageSizeLimit)
+            public Page RollToNextPage()
             {
                 if (NextFreeDataOffset == -1)
                     throw new InvalidOperationException("Cannot roll to next page because this page has been already rolled");

@@ -160,7 +160,7 @@ namespace SyriVik.Collections.DataCache
         }
 
         /// <summary>
-        /// Initializes the Cache and writes the Head 
+        /// Initializes the Cache and writes the Head and an empty first page
         /// </summary>
         /// <param name="path"></param>
         /// <param name="pageSizeLimit"></param>

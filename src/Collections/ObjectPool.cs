@@ -18,6 +18,7 @@ namespace SyriVik.Collections
         private readonly Func<T> _objectGenerator;
         private int? _maximumPoolSize;
         private readonly Queue<T> _objects = new Queue<T>();
+        private bool _disposed;
 
         public ObjectPool(Func<T> objectGenerator, int initialPoolSize = 0, int? maximumPoolSize = null)
         {
@@ -59,6 +60,14 @@ namespace SyriVik.Collections
         {
             lock (_objects)
             {
+                // An instance given back after the pool is disposed is disposed, not queued.
+                if (_disposed)
+                {
+                    var itemDisposable = item as IDisposable;
+                    if (itemDisposable != null)
+                        itemDisposable.Dispose();
+                    return;
+                }
                 _objects.Enqueue(item);
             }
             // Instances beyond the maximum are dequeued from the front and dropped without being
@@ -88,11 +97,15 @@ namespace SyriVik.Collections
         /// </summary>
         protected override void OnDisposing()
         {
+            lock (_objects)
+                _disposed = true;
             while (_objects.Count > 0)
             {
                 T item;
                 lock (_objects)
                 {
+                    if (_objects.Count == 0)
+                        break;
                     item = _objects.Dequeue();
                 }
                 var itemStream = item as Stream;

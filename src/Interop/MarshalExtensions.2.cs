@@ -8,7 +8,7 @@ namespace SyriVik.Interop {
         /// decimal
         //////////////////////////////////////////////////////	
         public static byte[] MarshalToByteArray(this decimal[] decimals) {
-            var pinnedArray = GCHandle.Alloc(decimals);
+            var pinnedArray = GCHandle.Alloc(decimals, GCHandleType.Pinned);
 
             try {
                 IntPtr pointer = Marshal.UnsafeAddrOfPinnedArrayElement(decimals, 0);
@@ -26,7 +26,7 @@ namespace SyriVik.Interop {
         }
 
         public static byte[] MarshalToByteArray(this decimal[,] decimals) {
-            var pinnedArray = GCHandle.Alloc(decimals);
+            var pinnedArray = GCHandle.Alloc(decimals, GCHandleType.Pinned);
 
             try {
                 IntPtr pointer = Marshal.UnsafeAddrOfPinnedArrayElement(decimals, 0);
@@ -40,7 +40,7 @@ namespace SyriVik.Interop {
         }
 
         public static byte[] MarshalToByteArray(this decimal[,,] decimals) {
-            var pinnedArray = GCHandle.Alloc(decimals);
+            var pinnedArray = GCHandle.Alloc(decimals, GCHandleType.Pinned);
 
             try {
                 IntPtr pointer = Marshal.UnsafeAddrOfPinnedArrayElement(decimals, 0);
@@ -60,10 +60,10 @@ namespace SyriVik.Interop {
         /// </summary>
         public static decimal[] ReadOneDimensiondecimalArray(this byte[] buffer,
                                                                         uint arrayLength) {
-            GCHandle pinnedArray = GCHandle.Alloc(buffer);
+            var result = new decimal[arrayLength];
+            GCHandle pinnedArray = GCHandle.Alloc(result, GCHandleType.Pinned);
 
             try {
-                var result = new decimal[arrayLength];
                 // This check must come before the copy below. The copy length is taken from the
                 // buffer, not from the array.
                 EnsureBufferFits(buffer, result, typeof (decimal));
@@ -86,10 +86,10 @@ namespace SyriVik.Interop {
         public static decimal[,] ReadTwoDimensiondecimalArray(this byte[] buffer,
                                                                          uint length1,
                                                                          uint length2) {
-            GCHandle pinnedArray = GCHandle.Alloc(buffer);
+            var result = new decimal[length1,length2];
+            GCHandle pinnedArray = GCHandle.Alloc(result, GCHandleType.Pinned);
 
             try {
-                var result = new decimal[length1,length2];
                 EnsureBufferFits(buffer, result, typeof (decimal));
                 IntPtr pointer = Marshal.UnsafeAddrOfPinnedArrayElement(result, 0);
                 Marshal.Copy(buffer, 0, pointer, buffer.Length);
@@ -107,10 +107,10 @@ namespace SyriVik.Interop {
                                                                             uint length1,
                                                                             uint length2,
                                                                             uint length3) {
-            GCHandle pinnedArray = GCHandle.Alloc(buffer);
+            var result = new decimal[length1,length2,length3];
+            GCHandle pinnedArray = GCHandle.Alloc(result, GCHandleType.Pinned);
 
             try {
-                var result = new decimal[length1,length2,length3];
                 EnsureBufferFits(buffer, result, typeof (decimal));
                 IntPtr pointer = Marshal.UnsafeAddrOfPinnedArrayElement(result, 0);
                 Marshal.Copy(buffer, 0, pointer, buffer.Length);
@@ -126,7 +126,7 @@ namespace SyriVik.Interop {
         /// <param name="doubles"></param>
         /// <returns></returns>
         public static byte[] MarshalToByteArray(this double[] doubles) {
-            var pinnedArray = GCHandle.Alloc(doubles);
+            var pinnedArray = GCHandle.Alloc(doubles, GCHandleType.Pinned);
 
             try {
                 IntPtr pointer = Marshal.UnsafeAddrOfPinnedArrayElement(doubles, 0);
@@ -140,7 +140,7 @@ namespace SyriVik.Interop {
         }
 
         public static byte[] MarshalToByteArray(this double[,] doubles) {
-            var pinnedArray = GCHandle.Alloc(doubles);
+            var pinnedArray = GCHandle.Alloc(doubles, GCHandleType.Pinned);
 
             try {
                 IntPtr pointer = Marshal.UnsafeAddrOfPinnedArrayElement(doubles, 0);
@@ -154,7 +154,7 @@ namespace SyriVik.Interop {
         }
 
         public static byte[] MarshalToByteArray(this double[,,] doubles) {
-            var pinnedArray = GCHandle.Alloc(doubles);
+            var pinnedArray = GCHandle.Alloc(doubles, GCHandleType.Pinned);
 
             try {
                 IntPtr pointer = Marshal.UnsafeAddrOfPinnedArrayElement(doubles, 0);
@@ -169,10 +169,10 @@ namespace SyriVik.Interop {
 
         public static double[] ReadOneDimensionDoubleArray(this byte[] buffer,
                                                                   uint arrayLength) {
-            GCHandle pinnedArray = GCHandle.Alloc(buffer);
+            var result = new double[arrayLength];
+            GCHandle pinnedArray = GCHandle.Alloc(result, GCHandleType.Pinned);
 
             try {
-                var result = new double[arrayLength];
                 EnsureBufferFits(buffer, result, typeof (double));
                 IntPtr pointer = Marshal.UnsafeAddrOfPinnedArrayElement(result, 0);
                 Marshal.Copy(buffer, 0, pointer, buffer.Length);
@@ -185,10 +185,10 @@ namespace SyriVik.Interop {
         public static double[,] ReadTwoDimensionDoubleArray(this byte[] buffer,
                                                                  uint length1,
                                                                  uint length2) {
-            GCHandle pinnedArray = GCHandle.Alloc(buffer);
+            var result = new double[length1,length2];
+            GCHandle pinnedArray = GCHandle.Alloc(result, GCHandleType.Pinned);
 
             try {
-                var result = new double[length1,length2];
                 EnsureBufferFits(buffer, result, typeof (double));
                 IntPtr pointer = Marshal.UnsafeAddrOfPinnedArrayElement(result, 0);
                 Marshal.Copy(buffer, 0, pointer, buffer.Length);
@@ -202,10 +202,10 @@ namespace SyriVik.Interop {
                                                                       uint length1,
                                                                       uint length2,
                                                                       uint length3) {
-            GCHandle pinnedArray = GCHandle.Alloc(buffer);
+            var result = new double[length1,length2,length3];
+            GCHandle pinnedArray = GCHandle.Alloc(result, GCHandleType.Pinned);
 
             try {
-                var result = new double[length1,length2,length3];
                 EnsureBufferFits(buffer, result, typeof (double));
                 IntPtr pointer = Marshal.UnsafeAddrOfPinnedArrayElement(result, 0);
                 Marshal.Copy(buffer, 0, pointer, buffer.Length);
@@ -219,7 +219,7 @@ namespace SyriVik.Interop {
         /// FLOAT
         //////////////////////////////////////////////////////	
         public static byte[] MarshalToByteArray(this float[] floats) {
-            var pinnedArray = GCHandle.Alloc(floats);
+            var pinnedArray = GCHandle.Alloc(floats, GCHandleType.Pinned);
 
             try {
                 IntPtr pointer = Marshal.UnsafeAddrOfPinnedArrayElement(floats, 0);
@@ -233,7 +233,7 @@ namespace SyriVik.Interop {
         }
 
         public static byte[] MarshalToByteArray(this float[,] floats) {
-            var pinnedArray = GCHandle.Alloc(floats);
+            var pinnedArray = GCHandle.Alloc(floats, GCHandleType.Pinned);
 
             try {
                 IntPtr pointer = Marshal.UnsafeAddrOfPinnedArrayElement(floats, 0);
@@ -247,7 +247,7 @@ namespace SyriVik.Interop {
         }
 
         public static byte[] MarshalToByteArray(this float[,,] floats) {
-            var pinnedArray = GCHandle.Alloc(floats);
+            var pinnedArray = GCHandle.Alloc(floats, GCHandleType.Pinned);
 
             try {
                 IntPtr pointer = Marshal.UnsafeAddrOfPinnedArrayElement(floats, 0);
@@ -262,10 +262,10 @@ namespace SyriVik.Interop {
 
         public static float[] ReadOneDimensionfloatArray(this byte[] buffer,
                                                                 uint arrayLength) {
-            GCHandle pinnedArray = GCHandle.Alloc(buffer);
+            var result = new float[arrayLength];
+            GCHandle pinnedArray = GCHandle.Alloc(result, GCHandleType.Pinned);
 
             try {
-                var result = new float[arrayLength];
                 EnsureBufferFits(buffer, result, typeof (float));
                 IntPtr pointer = Marshal.UnsafeAddrOfPinnedArrayElement(result, 0);
                 Marshal.Copy(buffer, 0, pointer, buffer.Length);
@@ -278,10 +278,10 @@ namespace SyriVik.Interop {
         public static float[,] ReadTwoDimensionfloatArray(this byte[] buffer,
                                                                uint length1,
                                                                uint length2) {
-            GCHandle pinnedArray = GCHandle.Alloc(buffer);
+            var result = new float[length1,length2];
+            GCHandle pinnedArray = GCHandle.Alloc(result, GCHandleType.Pinned);
 
             try {
-                var result = new float[length1,length2];
                 EnsureBufferFits(buffer, result, typeof (float));
                 IntPtr pointer = Marshal.UnsafeAddrOfPinnedArrayElement(result, 0);
                 Marshal.Copy(buffer, 0, pointer, buffer.Length);
@@ -295,10 +295,10 @@ namespace SyriVik.Interop {
                                                                     uint length1,
                                                                     uint length2,
                                                                     uint length3) {
-            GCHandle pinnedArray = GCHandle.Alloc(buffer);
+            var result = new float[length1,length2,length3];
+            GCHandle pinnedArray = GCHandle.Alloc(result, GCHandleType.Pinned);
 
             try {
-                var result = new float[length1,length2,length3];
                 EnsureBufferFits(buffer, result, typeof (float));
                 IntPtr pointer = Marshal.UnsafeAddrOfPinnedArrayElement(result, 0);
                 Marshal.Copy(buffer, 0, pointer, buffer.Length);
@@ -375,7 +375,7 @@ namespace SyriVik.Interop {
             // GetUpperBound returns the last index, not the count, so the row length is columnSize
             // + 1. An array with zero columns gives -1 here and an empty result.
             int columnSize = doubles.GetUpperBound(1);
-            GCHandle pinnedArray = GCHandle.Alloc(doubles);
+            GCHandle pinnedArray = GCHandle.Alloc(doubles, GCHandleType.Pinned);
 
             try {
                 // Rectangular arrays are stored row by row, so row i starts at flat index i *

@@ -15,7 +15,7 @@ namespace SyriVik.Interop
         {
             var slen = Marshal.SizeOf(typeof(T));
             var buffer = new byte[slen];
-            reader.Read(buffer, 0, buffer.Length);
+            reader.ReadExactly(buffer, 0, buffer.Length);
             IntPtr pbuffer = Marshal.AllocHGlobal(buffer.Length);
             Marshal.Copy(buffer, 0, pbuffer, buffer.Length);
             var @struct = (T)Marshal.PtrToStructure(pbuffer, typeof(T));

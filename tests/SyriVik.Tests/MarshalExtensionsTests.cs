@@ -81,6 +81,8 @@ namespace SyriVik.Tests
                 stream.Seek(0, SeekOrigin.Begin);
                 Assert.Equal(a, stream.ReadStruct<Sample>());
                 Assert.Equal(b, stream.ReadStruct<Sample>());
+                stream.Seek(-4, SeekOrigin.End);
+                Assert.Throws<EndOfStreamException>(() => stream.ReadStruct<Sample>());
             }
         }
     }

@@ -119,13 +119,14 @@ namespace SyriVik.Collections.DataCache
             _writerStream = new FileStream(Path, FileMode.Open, FileAccess.ReadWrite, FileShare.Read, 1);
             
             var fileInfo = new FileInfo(path);
-            // A zero-length file gets a fresh Head written at offset 0, and both lookup lists stay
-            // empty.
+            // A zero-length file gets a fresh Head written at offset 0 and an empty first page after
+            // it, and both lookup lists stay empty.
             if (fileInfo.Length == 0) // The file is empty
             {
                 _head = new SequentialDataCacheStructures.Head();
                 _head.Initialize();
                 _head.Persist(_writerStream);
+                _head.LastPage.Persist(_writerStream);
                 return;
             }
 
@@ -193,8 +194,10 @@ namespace SyriVik.Collections.DataCache
                 using (var reader = _readerPool.GetObject())
                 {
                     // index follows Add order across all pages. An out-of-range index throws
-                    // ArgumentOutOfRangeException from the List.
-                    long offset = dataLookup[index];
+                    // ArgumentOutOfRangeException from the List, which Add grows under _writerLock.
+                    long offset;
+                    lock (_writerLock)
+                        offset = dataLookup[index];
                     var data = SequentialDataCacheStructures.Page.ReadSingleDataAt<T>(reader, offset);
                     return data;
                 }

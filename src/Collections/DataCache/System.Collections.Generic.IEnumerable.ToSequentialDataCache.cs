@@ -14,14 +14,22 @@ namespace SyriVik.Collections.DataCache
 
         /// <summary>
         /// Always deletes the file on close. Items are written in enumeration order, and an
-        /// exception mid-way leaves the cache open.
+        /// exception mid-way closes the cache.
         /// </summary>
         public static ISequentialDataCache<T> ToSequentialDataCache<T>(this System.Collections.Generic.IEnumerable<T> enumerable, string path, int pageSizeLimit = 100) where T : class
         {
             var sequentialDataCache = SequentialDataCache<T>.Initialize(path, pageSizeLimit, true);
-            foreach (var o in enumerable)
+            try
             {
-                sequentialDataCache.Add(o);
+                foreach (var o in enumerable)
+                {
+                    sequentialDataCache.Add(o);
+                }
+            }
+            catch
+            {
+                sequentialDataCache.Close();
+                throw;
             }
             return sequentialDataCache;
         }
@@ -32,9 +40,17 @@ namespace SyriVik.Collections.DataCache
         public static ISequentialDataCache<T> ToSequentialDataCache<T>(this System.Collections.Generic.IEnumerable<T> enumerable, int pageSizeLimit = 100, bool deleteOnClose = true) where T : class
         {
             var sequentialDataCache = SequentialDataCache<T>.Initialize(pageSizeLimit, deleteOnClose);
-            foreach (var o in enumerable)
+            try
             {
-                sequentialDataCache.Add(o);
+                foreach (var o in enumerable)
+                {
+                    sequentialDataCache.Add(o);
+                }
+            }
+            catch
+            {
+                sequentialDataCache.Close();
+                throw;
             }
             return sequentialDataCache;
         }

@@ -20,14 +20,20 @@ namespace System.Linq
 
         public static IEnumerable<T> OrderBy<T, T2>(this IEnumerable<T> collection, Func<T, T2> keySelector, IComparer<T2> comparer)
         {
-            // SortedList throws on a duplicate key, so two items with equal keys make OrderBy
-            // throw.
-            var sortedList = new SortedList<T2, T>(comparer);
+            // Each key holds its items in input order, so items with equal keys keep that order.
+            var sortedList = new SortedList<T2, List<T>>(comparer);
             foreach (var item in collection)
             {
-                sortedList.Add(keySelector(item), item);
+                var key = keySelector(item);
+                List<T> items;
+                if (!sortedList.TryGetValue(key, out items))
+                    sortedList.Add(key, items = new List<T>());
+                items.Add(item);
             }
-            return sortedList.Values;
+            var sorted = new List<T>();
+            foreach (var items in sortedList.Values)
+                sorted.AddRange(items);
+            return sorted;
         }
 
         public static int Count<T>(this IEnumerable<T> collection)

@@ -130,22 +130,32 @@ namespace SyriVik.Collections.DataCache
                 return;
             }
 
-            using (var reader = _readerPool.GetObject())
+            // A failed load releases the readers and the writer, so the file is not left open.
+            try
             {
-                // Load the Head
-                _head = SequentialDataCacheStructures.Head.LoadFrom(reader);
-                SequentialDataCacheStructures.Page page = _head.OpenFirstPage(reader);
-
-                // Load the Page Lookup Table and data lookup tables for the Head, Middle and Last
-                // pages
-                for (int i = 0; i <= _head.LastPage.PageIndex; i++)
+                using (var reader = _readerPool.GetObject())
                 {
-                    pageLookup.Add(page.PageOffset);
-                    for (int j = 0; j < page.DataCount; j++)
-                        dataLookup.Add(page.DataOffsets[j]);
-                    if (i < _head.LastPage.PageIndex)
-                        page = page.ReadNextPage(reader);
+                    // Load the Head
+                    _head = SequentialDataCacheStructures.Head.LoadFrom(reader);
+                    SequentialDataCacheStructures.Page page = _head.OpenFirstPage(reader);
+
+                    // Load the Page Lookup Table and data lookup tables for the Head, Middle and Last
+                    // pages
+                    for (int i = 0; i <= _head.LastPage.PageIndex; i++)
+                    {
+                        pageLookup.Add(page.PageOffset);
+                        for (int j = 0; j < page.DataCount; j++)
+                            dataLookup.Add(page.DataOffsets[j]);
+                        if (i < _head.LastPage.PageIndex)
+                            page = page.ReadNextPage(reader);
+                    }
                 }
+            }
+            catch
+            {
+                _readerPool.Dispose();
+                _writerStream.Close();
+                throw;
             }
         }
 

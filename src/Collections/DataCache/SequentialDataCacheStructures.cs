@@ -211,9 +211,9 @@ namespace SyriVik.Collections.DataCache
             /// <summary>
             /// Takes an absolute file offset, as stored in dataLookup.
             /// </summary>
-            public static T ReadSingleDataAt<T>(Stream reader, long pageDataOffset)
+            public static T ReadSingleDataAt<T>(Stream reader, long dataOffset)
             {
-                reader.Seek(pageDataOffset, SeekOrigin.Begin);
+                reader.Seek(dataOffset, SeekOrigin.Begin);
                 var item = (T)NetSerializer<T>.Deserialize(reader);
                 return item;
             }

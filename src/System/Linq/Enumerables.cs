@@ -9,7 +9,7 @@ namespace System.Linq
     /// Where, Select and Concat are lazy and re-run on each enumeration. OrderBy, Count, ToArray
     /// and ToDictionary enumerate immediately.
     /// </summary>
-    static class MyExtensions
+    static class Enumerables
     {
         public static IEnumerable<T> Where<T>(this IEnumerable<T> collection, Func<T, bool> condition)
         {
@@ -48,7 +48,7 @@ namespace System.Linq
         {
             // Enumerates the source twice, once to count and once to copy. The source must yield
             // the same items both times.
-            int length = MyExtensions.Count(collection);
+            int length = Enumerables.Count(collection);
             T[] values = new T[length];
             int i = 0;
             foreach (T item in collection)

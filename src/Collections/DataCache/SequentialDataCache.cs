@@ -166,8 +166,7 @@ namespace SyriVik.Collections.DataCache
         public static SequentialDataCache<T> Initialize(int pageSizeLimit = 100, bool deleteOnClose = false)
         {
             // GetTempFileName creates the file, so the constructor's FileMode.Open finds it.
-            string path = System.IO.Path.GetTempFileName();
-            return Initialize(path, pageSizeLimit, deleteOnClose);
+            return Initialize(System.IO.Path.GetTempFileName(), pageSizeLimit, deleteOnClose);
         }
 
         /// <summary>
@@ -208,8 +207,7 @@ namespace SyriVik.Collections.DataCache
                     long offset;
                     lock (_writerLock)
                         offset = dataLookup[index];
-                    var data = SequentialDataCacheStructures.Page.ReadSingleDataAt<T>(reader, offset);
-                    return data;
+                    return SequentialDataCacheStructures.Page.ReadSingleDataAt<T>(reader, offset);
                 }
             }
         }

@@ -47,7 +47,7 @@ namespace SyriVik.Collections.DataCache
             public void Initialize()
             {
                 Count = 0;
-                var firstPage = new Page
+                LastPage = new Page
                 {
                     PageIndex = 0,
                     PreviousPageOffset = -1,
@@ -56,7 +56,6 @@ namespace SyriVik.Collections.DataCache
                     NextFreeDataOffset = StructConstants.HeadSize + StructConstants.PageSize,
                     DataOffsets = new long[StructConstants.DataOffsetsCapacity]
                 };
-                LastPage = firstPage;
             }
 
             /// <summary>
@@ -100,8 +99,7 @@ namespace SyriVik.Collections.DataCache
             public Page OpenFirstPage(Stream stream)
             {
                 stream.Seek(StructConstants.HeadSize, SeekOrigin.Begin);
-                    var page = stream.ReadStruct<Page>();
-                return page;
+                return stream.ReadStruct<Page>();
             }
         }
 
@@ -130,8 +128,7 @@ namespace SyriVik.Collections.DataCache
                     if (offset > 0)
                     {
                         stream.Seek(offset, SeekOrigin.Begin);
-                        var obj = (T)NetSerializer<T>.Deserialize(stream);
-                        data.SetValue(obj, i);
+                        data[i] = (T)NetSerializer<T>.Deserialize(stream);
                     }
                 }
                 return data;
@@ -180,7 +177,7 @@ namespace SyriVik.Collections.DataCache
                     throw new InvalidOperationException("Cannot roll to next page because this page has been already rolled");
                 NextPageOffset = NextFreeDataOffset;
                 NextFreeDataOffset = -1;
-                var page = new Page
+                return new Page
                 {
                     PageIndex = PageIndex + 1,
                     PreviousPageOffset = PageOffset,
@@ -189,7 +186,6 @@ namespace SyriVik.Collections.DataCache
                     PageOffset = NextPageOffset,
                     DataOffsets = new long[StructConstants.DataOffsetsCapacity]
                 };
-                return page;
             }
 
             public Page ReadNextPage(Stream reader)
@@ -197,15 +193,13 @@ namespace SyriVik.Collections.DataCache
                 if (NextPageOffset == -1)
                     throw new IndexOutOfRangeException("This page is the Last page in the collection");
                 reader.Seek(NextPageOffset, SeekOrigin.Begin);
-                var page = reader.ReadStruct<Page>();
-                return page;
+                return reader.ReadStruct<Page>();
             }
 
             public T ReadSingleDataAt<T>(Stream reader, int pageDataIndex)
             {
                 reader.Seek(DataOffsets[pageDataIndex], SeekOrigin.Begin);
-                var item = (T)NetSerializer<T>.Deserialize(reader);
-                return item;
+                return (T)NetSerializer<T>.Deserialize(reader);
             }
 
             /// <summary>
@@ -214,8 +208,7 @@ namespace SyriVik.Collections.DataCache
             public static T ReadSingleDataAt<T>(Stream reader, long dataOffset)
             {
                 reader.Seek(dataOffset, SeekOrigin.Begin);
-                var item = (T)NetSerializer<T>.Deserialize(reader);
-                return item;
+                return (T)NetSerializer<T>.Deserialize(reader);
             }
         }
 

@@ -53,7 +53,7 @@ namespace System.Linq
             int i = 0;
             foreach (T item in collection)
             {
-                values.SetValue(item, i);
+                values[i] = item;
                 i++;
             }
             return values;

@@ -163,7 +163,7 @@ namespace SyriVik.Collections.DataCache
         /// Initializes the Cache and writes the Head 
         /// </summary>
         /// <param name="pageSizeLimit"></param>
-        public static SequentialDataCache<T> Initialize(int pageSizeLimit = 100, bool deleteOnClose = false)
+        public static SequentialDataCache<T> Initialize(int pageSizeLimit = SequentialDataCacheStructures.StructConstants.DataOffsetsCapacity, bool deleteOnClose = false)
         {
             // GetTempFileName creates the file, so the constructor's FileMode.Open finds it.
             return Initialize(System.IO.Path.GetTempFileName(), pageSizeLimit, deleteOnClose);
@@ -174,7 +174,7 @@ namespace SyriVik.Collections.DataCache
         /// </summary>
         /// <param name="path"></param>
         /// <param name="pageSizeLimit"></param>
-        public static SequentialDataCache<T> Initialize(string path, int pageSizeLimit = 100, bool deleteOnClose = false)
+        public static SequentialDataCache<T> Initialize(string path, int pageSizeLimit = SequentialDataCacheStructures.StructConstants.DataOffsetsCapacity, bool deleteOnClose = false)
         {
             if (path == null)
                 throw new ArgumentNullException("path");

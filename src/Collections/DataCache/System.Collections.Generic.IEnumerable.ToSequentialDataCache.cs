@@ -16,7 +16,7 @@ namespace SyriVik.Collections.DataCache
         /// Always deletes the file on close. Items are written in enumeration order, and an
         /// exception mid-way closes the cache.
         /// </summary>
-        public static ISequentialDataCache<T> ToSequentialDataCache<T>(this System.Collections.Generic.IEnumerable<T> enumerable, string path, int pageSizeLimit = 100) where T : class
+        public static ISequentialDataCache<T> ToSequentialDataCache<T>(this System.Collections.Generic.IEnumerable<T> enumerable, string path, int pageSizeLimit = SequentialDataCacheStructures.StructConstants.DataOffsetsCapacity) where T : class
         {
             var sequentialDataCache = SequentialDataCache<T>.Initialize(path, pageSizeLimit, true);
             try
@@ -37,7 +37,7 @@ namespace SyriVik.Collections.DataCache
         /// <summary>
         /// Writes to a new temp file, which is deleted on close by default.
         /// </summary>
-        public static ISequentialDataCache<T> ToSequentialDataCache<T>(this System.Collections.Generic.IEnumerable<T> enumerable, int pageSizeLimit = 100, bool deleteOnClose = true) where T : class
+        public static ISequentialDataCache<T> ToSequentialDataCache<T>(this System.Collections.Generic.IEnumerable<T> enumerable, int pageSizeLimit = SequentialDataCacheStructures.StructConstants.DataOffsetsCapacity, bool deleteOnClose = true) where T : class
         {
             var sequentialDataCache = SequentialDataCache<T>.Initialize(pageSizeLimit, deleteOnClose);
             try
